@@ -107,7 +107,7 @@ static class Setup
     static readonly Brush Faded = new SolidColorBrush(Color.FromArgb(176, 255, 255, 255));   // .68
     static readonly Brush FadedLine = new SolidColorBrush(Color.FromArgb(128, 255, 255, 255)); // .5
 
-    /// <summary>Topmost frame of the setup process.</summary>
+    /// <summary>Entry point of the setup program.</summary>
     [STAThread]
     static void Main(string[] args)
     {
