@@ -16,8 +16,9 @@ static class App
     static void Main(string[] args)
     {
         bool watch = args.Any(a => a.Equals("/watch", StringComparison.OrdinalIgnoreCase));
-        // The quit event exists before the mutex, so the setup finds it once it sees the widget.
-        using (var quit = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\CybetraGuard.Watcher.Quit"))
+        // Only the widget owns the quit event, so a set event never outlives it in the plain app;
+        // it exists before the mutex, so the setup finds it once it sees the widget.
+        using (var quit = watch ? new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\CybetraGuard.Watcher.Quit") : null)
         {
             bool createdNew;
             using (var single = new Mutex(true, watch ? @"Local\CybetraGuard.Watcher" : @"Local\CybetraGuard.App", out createdNew))
